@@ -40,7 +40,7 @@ namespace BralaNor.Integration.Plugins
 
             this._writer.ViewerPreferences = PdfWriter.PageModeUseOutlines;
 
-            this._doc.SetPageSize(PageSize.LETTER);
+            this._doc.SetPageSize(PageSize.Letter);
             this._doc.SetMargins(SideMargin, SideMargin, HeaderFontSize, BottomMargin);
 
 
@@ -143,7 +143,7 @@ namespace BralaNor.Integration.Plugins
         // Add HTML content from the passed-in reader
         public void AppendHtml(TextReader pHtmlReader, string pTitle)
         {
-            this._doc.SetPageSize(PageSize.LETTER);
+            this._doc.SetPageSize(PageSize.Letter);
 
             this._doc.NewPage();
             this.AddPageHeader(pTitle);
@@ -155,7 +155,7 @@ namespace BralaNor.Integration.Plugins
             _writer.PageEmpty = false;
             this._doc.Add(p);
 
-            HTMLWorker worker = new HTMLWorker(this._doc);
+            HtmlWorker worker = new HtmlWorker(this._doc);
             worker.Parse(pHtmlReader);
             worker.Close();
         }
@@ -212,7 +212,7 @@ namespace BralaNor.Integration.Plugins
         // Add text content from the passed-in file.
         public void AppendTextFile(FileInfo pFile)
         {
-            this._doc.SetPageSize(PageSize.LETTER);
+            this._doc.SetPageSize(PageSize.Letter);
 
             this._doc.NewPage();
             this.AddPageHeader(pFile.Name);
@@ -238,7 +238,7 @@ namespace BralaNor.Integration.Plugins
             if (this._filesToAttach.Count == 0)
                 return;
 
-            this._doc.SetPageSize(PageSize.LETTER);
+            this._doc.SetPageSize(PageSize.Letter);
             this._doc.NewPage();
             _writer.PageEmpty = false;
             this.AddPageHeader("Attached Files");
@@ -263,7 +263,7 @@ namespace BralaNor.Integration.Plugins
                 Rectangle rect = new Rectangle(SideMargin, y - (r + 20), 36, y - (r + 8));
                 PdfFileSpecification fileSpec = PdfFileSpecification.FileEmbedded(_writer, attachment.FullName, attachment.Name, null);
                 PdfAnnotation embeddedFileAnnotation = PdfAnnotation.CreateFileAttachment(_writer, rect, null, fileSpec);
-                embeddedFileAnnotation.Put(PdfName.NAME, new PdfString("Paperclip"));
+                embeddedFileAnnotation.Put(PdfName.Name, new PdfString("Paperclip"));
                 _writer.AddAnnotation(embeddedFileAnnotation);
 
                 PdfOutline outline = new PdfOutline(this._writer.RootOutline, PdfAction.GotoLocalPage(attachment.Name, false), attachment.Name);
