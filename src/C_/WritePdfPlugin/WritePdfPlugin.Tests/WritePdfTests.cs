@@ -17,6 +17,12 @@ namespace BralaNor.Integration.Plugins.Tests
     {
         private string _dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
         private StringWriter _logText = new StringWriter();
+        private ILogWriter _log;
+
+        public WritePdfTests()
+        {
+            this._log = new TextLogWriter(this._logText);
+        }
 
         public void Dispose()
         {
@@ -49,8 +55,8 @@ namespace BralaNor.Integration.Plugins.Tests
             Dispatch dispatch = new Dispatch();
             dispatch.Forms.Add(form);
             WritePdfPlugin plugin = new WritePdfPlugin();
-            plugin.Initialize(null, instanceData.DocumentElement, new TextLogWriter(this._logText));
-            return plugin.Execute(dispatch, null, new TextLogWriter(this._logText));
+            plugin.Initialize(null, instanceData.DocumentElement, this._log);
+            return plugin.Execute(dispatch, null, this._log);
         }
 
         [Fact]
@@ -86,15 +92,15 @@ namespace BralaNor.Integration.Plugins.Tests
         public void CommitSucceedsAndRollbackWarns()
         {
             WritePdfPlugin plugin = new WritePdfPlugin();
-            Assert.Equal(ProcessResult.Successful, plugin.Commit(new TextLogWriter(this._logText)));
-            plugin.Rollback(new TextLogWriter(this._logText));
+            Assert.Equal(ProcessResult.Successful, plugin.Commit(this._log));
+            plugin.Rollback(this._log);
             Assert.Contains("Warning: WritePdfPlugin does not do any rollback", this._logText.ToString());
         }
 
         [Fact]
         public void DispatchWithoutExactlyOneFormIsAnError()
         {
-            Assert.Equal(ProcessResult.Error, new WritePdfPlugin().Execute(new Dispatch(), null, new TextLogWriter(this._logText)));
+            Assert.Equal(ProcessResult.Error, new WritePdfPlugin().Execute(new Dispatch(), null, this._log));
         }
 
         [Fact]
@@ -129,7 +135,7 @@ namespace BralaNor.Integration.Plugins.Tests
             File.WriteAllText(image + ".html", "<p>Hello</p>");
             File.WriteAllText(image + ".txt", "Hello");
             File.WriteAllText(image + ".csv", "a,b");
-            using (PdfBuilder pdf = new PdfBuilder(image + ".pdf", new TextLogWriter(this._logText)))
+            using (PdfBuilder pdf = new PdfBuilder(image + ".pdf", this._log))
             {
                 pdf.Append(new[] { new FileInfo(image), new FileInfo(image + ".html"), new FileInfo(image + ".txt"), new FileInfo(image + ".csv") });
                 pdf.AppendHtml("<p>Hello</p>", "Title");
@@ -147,7 +153,7 @@ namespace BralaNor.Integration.Plugins.Tests
         public void PdfBuilderScalesDownImagesOverMaxDimension()
         {
             string image = this.WriteImage("wide.png", 14100, 10);
-            using (PdfBuilder pdf = new PdfBuilder(image + ".pdf", new TextLogWriter(this._logText)))
+            using (PdfBuilder pdf = new PdfBuilder(image + ".pdf", this._log))
             {
                 pdf.AppendImage(new FileInfo(image));
             }
