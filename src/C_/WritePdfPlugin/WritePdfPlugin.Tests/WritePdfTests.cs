@@ -70,7 +70,7 @@ namespace BralaNor.Integration.Plugins.Tests
         }
 
         [Fact]
-        public void PageListGivesThosePagesInOrderAndSkipsMissingOnes()
+        public void PageListGivesThosePagesInOrderSkipsMissingOnesAndFailsWithNone()
         {
             Assert.Equal(ProcessResult.Successful, this.Run("<pages>2,3,1-2</pages>", 2));
 
@@ -78,6 +78,7 @@ namespace BralaNor.Integration.Plugins.Tests
             Assert.Equal(3, reader.NumberOfPages);
             Assert.Equal(new float[] { 68, 58, 68 }, new[] { reader.GetPageSize(1).Width, reader.GetPageSize(2).Width, reader.GetPageSize(3).Width });
             Assert.Contains("Warning: Skipping page 3", this._logText.ToString());
+            Assert.Equal(ProcessResult.Failed, this.Run("<fileName>none</fileName><pages>3</pages>", 2));
         }
 
         [Theory]

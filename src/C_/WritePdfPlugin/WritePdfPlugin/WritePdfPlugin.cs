@@ -188,6 +188,9 @@ namespace BralaNor.Integration.Plugins
                                 }
                             }
                         }
+
+                        // Close here, not only in Dispose, which just logs a failure: a PDF that cannot be completed fails the dispatch.
+                        pdf.Close();
                     }
                 }
             }
