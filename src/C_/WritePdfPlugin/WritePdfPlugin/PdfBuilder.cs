@@ -149,11 +149,11 @@ namespace BralaNor.Integration.Plugins
             this.AddPageHeader(pTitle);
             this.AddPageBookmark(pTitle);
 
-            Paragraph p = new Paragraph("", _font);
-            p.SpacingBefore = HeaderSize;
+            Paragraph paragraph = new Paragraph("", _font);
+            paragraph.SpacingBefore = HeaderSize;
 
             _writer.PageEmpty = false;
-            this._doc.Add(p);
+            this._doc.Add(paragraph);
 
             HtmlWorker worker = new HtmlWorker(this._doc);
             worker.Parse(pHtmlReader);
@@ -224,11 +224,11 @@ namespace BralaNor.Integration.Plugins
                 text = reader.ReadToEnd();
             }
 
-            Paragraph p = new Paragraph(text, _font);
-            p.SpacingBefore = HeaderSize;
+            Paragraph paragraph = new Paragraph(text, _font);
+            paragraph.SpacingBefore = HeaderSize;
 
             _writer.PageEmpty = false;
-            this._doc.Add(p);
+            this._doc.Add(paragraph);
         }
 
         // Append a page to the document listing the files that were not rendered, then add them as embedded attachments.
@@ -250,17 +250,17 @@ namespace BralaNor.Integration.Plugins
             foreach (FileInfo attachment in this._filesToAttach)
             {
                 float y = _writer.GetVerticalPosition(true);
-                float r = firstEntry ? HeaderSize : TopMargin;
+                float spacingBefore = firstEntry ? HeaderSize : TopMargin;
                 firstEntry = false;
 
                 // Add text for this attachment.
                 Paragraph paragraph = new Paragraph(attachment.Name, _font);
-                paragraph.SpacingBefore = r;
+                paragraph.SpacingBefore = spacingBefore;
                 paragraph.IndentationLeft = SideMargin;
                 paragraph.Chunks[0].SetLocalDestination(attachment.Name);
                 this._doc.Add(paragraph);
 
-                Rectangle rect = new Rectangle(SideMargin, y - (r + 20), 36, y - (r + 8));
+                Rectangle rect = new Rectangle(SideMargin, y - (spacingBefore + 20), 36, y - (spacingBefore + 8));
                 PdfFileSpecification fileSpec = PdfFileSpecification.FileEmbedded(_writer, attachment.FullName, attachment.Name, null);
                 PdfAnnotation embeddedFileAnnotation = PdfAnnotation.CreateFileAttachment(_writer, rect, null, fileSpec);
                 embeddedFileAnnotation.Put(PdfName.Name, new PdfString("Paperclip"));
@@ -283,8 +283,8 @@ namespace BralaNor.Integration.Plugins
         private void AddPageBookmark(string pTitle)
         {
             PdfOutline root = _writer.RootOutline;
-            PdfAction a = PdfAction.GotoLocalPage(_writer.CurrentPageNumber, new PdfDestination(PdfDestination.FITH), _writer);
-            PdfOutline outline = new PdfOutline(root, a, pTitle);
+            PdfAction action = PdfAction.GotoLocalPage(_writer.CurrentPageNumber, new PdfDestination(PdfDestination.FITH), _writer);
+            PdfOutline outline = new PdfOutline(root, action, pTitle);
 
         }
 
