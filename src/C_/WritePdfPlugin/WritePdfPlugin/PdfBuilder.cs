@@ -266,7 +266,7 @@ namespace BralaNor.Integration.Plugins
                 embeddedFileAnnotation.Put(PdfName.Name, new PdfString("Paperclip"));
                 _writer.AddAnnotation(embeddedFileAnnotation);
 
-                PdfOutline outline = new PdfOutline(this._writer.RootOutline, PdfAction.GotoLocalPage(attachment.Name, false), attachment.Name);
+                new PdfOutline(this._writer.RootOutline, PdfAction.GotoLocalPage(attachment.Name, false), attachment.Name);
             }
         }
 
@@ -284,7 +284,7 @@ namespace BralaNor.Integration.Plugins
         {
             PdfOutline root = _writer.RootOutline;
             PdfAction action = PdfAction.GotoLocalPage(_writer.CurrentPageNumber, new PdfDestination(PdfDestination.FITH), _writer);
-            PdfOutline outline = new PdfOutline(root, action, pTitle);
+            new PdfOutline(root, action, pTitle);
 
         }
 
