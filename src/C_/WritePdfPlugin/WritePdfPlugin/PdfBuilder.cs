@@ -41,7 +41,7 @@ namespace BralaNor.Integration.Plugins
             this._writer.ViewerPreferences = PdfWriter.PageModeUseOutlines;
 
             this._doc.SetPageSize(PageSize.Letter);
-            this._doc.SetMargins(SideMargin, SideMargin, HeaderFontSize, BottomMargin);
+            this._doc.SetMargins(SideMargin, SideMargin, TopMargin, BottomMargin);
 
 
             this._doc.Open();
